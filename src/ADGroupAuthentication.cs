@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Newtonsoft.Json.Linq;
 using Newtonsoft.Json;
-using HC.Common.Hooks.Interfaces;
+using BRARENEX.Common.Hooks.Interfaces;
 
 namespace BRARENEX.Authentication
 {

@@ -6,7 +6,7 @@ using System.Collections.Generic;
 
 namespace BRARENEX.Authentication
 {
-    public class ADUserAuthentication : IPanelUser
+    public partial class ADUserAuthentication : IPanelUser
     {
         ADManager _adManager;
 
