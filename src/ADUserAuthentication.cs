@@ -100,5 +100,86 @@ namespace BRARENEX.Authentication
 
             return null;
         }
+
+        public bool AddUser(string settingsInputPacket, string actionInputPacket, out string errorCode)
+        {
+            string retVal = "92900240";
+            bool success = false;
+
+            try
+            {
+                string dcString = "";
+                string adAdmin = "";
+                string password = "";
+                string rootOU = "";
+                dynamic settingsList = JsonConvert.DeserializeObject(settingsInputPacket);
+
+                foreach (JObject jobj in ((JArray)JArray.Parse(settingsList)).Children<JObject>())
+                {
+                    if (jobj["DomainController"] != null)
+                    {
+                        dcString = jobj["DomainController"].Value<string>();
+                    }
+                    if (jobj["ADAdmin"] != null)
+                    {
+                        adAdmin = jobj["ADAdmin"].Value<string>();
+                    }
+                    if (jobj["Password"] != null)
+                    {
+                        password = jobj["Password"].Value<string>();
+                    }
+                    if (jobj["RootOU"] != null)
+                    {
+                        rootOU = jobj["RootOU"].Value<string>();
+                    }
+                }
+
+                dynamic actionList = JObject.Parse(actionInputPacket);
+                dynamic uName = Convert.ToString(actionList.UserName);
+                dynamic uPassWord = Convert.ToString(actionList.UserPassword);
+
+                string[] arDc = dcString.Split(',');
+                if (arDc.Length > 1)
+                {
+                    foreach (string dcName in arDc)
+                    {
+                        _adManager = new ADManager(dcName, rootOU, adAdmin, password);
+
+                        success = _adManager.CreateUserAccount(uName, rootOU, uPassWord);
+
+                        // Stop at the first controller that creates the account.
+                        if (success)
+                        {
+                            break;
+                        }
+                    }
+                }
+                else
+                {
+                    _adManager = new ADManager(dcString, rootOU, adAdmin, password);
+
+                    success = _adManager.CreateUserAccount(uName, rootOU, uPassWord);
+                }
+
+                retVal = success == false ? _adManager.ErrorAD : "92900241";
+            }
+            catch (Exception)
+            {
+                success = false;
+            }
+
+            errorCode = retVal;
+            return success;
+        }
+
+        /// <summary>
+        /// Profile updates are accepted without doing anything and always report success with an
+        /// empty error code.
+        /// </summary>
+        public bool UpdateUserProfile(string settingsInputPacket, string actionInputPacket, out string errorCode)
+        {
+            errorCode = "";
+            return true;
+        }
     }
 }
