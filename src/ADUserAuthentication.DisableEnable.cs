@@ -155,7 +155,7 @@ namespace BRARENEX.Authentication
             {
                 result = false;
             }
-            return result; ;
+            return result;
         }
 
         #endregion Public Methods

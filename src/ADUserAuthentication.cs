@@ -21,7 +21,7 @@ namespace BRARENEX.Authentication
             try
             {
                 // Here the packet must be a single JSON object whose properties are read directly.
-                dynamic obj = Newtonsoft.Json.Linq.JObject.Parse(settingsInputPacket);
+                dynamic obj = JObject.Parse(settingsInputPacket);
                 _adManager = new ADManager(Convert.ToString(obj.DomainController), Convert.ToString(obj.RootOU), Convert.ToString(obj.ADAdmin), Convert.ToString(obj.Password));
                 isSucceeded = _adManager.Connect();
                 // The manager's error code is returned even when Connect succeeds.
@@ -51,7 +51,7 @@ namespace BRARENEX.Authentication
                     // The packet is deserialized once and the result parsed again as an array, so
                     // the array text is expected to arrive wrapped in a JSON string. This differs
                     // from VarifySettings, which takes a plain object.
-                    foreach (Newtonsoft.Json.Linq.JObject child in ((Newtonsoft.Json.Linq.JArray)Newtonsoft.Json.Linq.JArray.Parse(json)).Children<Newtonsoft.Json.Linq.JObject>())
+                    foreach (JObject child in ((JArray)JArray.Parse(json)).Children<JObject>())
                     {
                         if (child["DomainController"] != null)
                         {
