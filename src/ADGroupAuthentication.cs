@@ -94,7 +94,7 @@ namespace BRARENEX.Authentication
                                 }
                         }
 
-                        bool isGroupExist = false;
+                        bool isAuthenticated = false;
                         // No trimming is applied, so "dc1, dc2" yields " dc2" with a leading
                         // space. An empty setting yields one empty entry and takes the
                         // single-controller branch.
@@ -109,8 +109,8 @@ namespace BRARENEX.Authentication
                                 _adManager = new ADManager(dc, rootOU, adAdmin, password);
                                 // The manager is built with admin credentials, but this check
                                 // connects with the user's own name and password.
-                                isGroupExist = _adManager.Connect(dc, rootOU, userName, userPassword);
-                                if (isGroupExist)
+                                isAuthenticated = _adManager.Connect(dc, rootOU, userName, userPassword);
+                                if (isAuthenticated)
                                 {
                                     // Group lookup below must use the controller that signed the
                                     // user in, not the whole comma-separated list.
@@ -122,10 +122,10 @@ namespace BRARENEX.Authentication
                         else
                         {
                             _adManager = new ADManager(domainController, rootOU, adAdmin, password);
-                            isGroupExist = _adManager.Connect(domainController, rootOU, userName, userPassword);
+                            isAuthenticated = _adManager.Connect(domainController, rootOU, userName, userPassword);
                         }
 
-                        if (isGroupExist)
+                        if (isAuthenticated)
                         {
                             // The result is a pipe-delimited list with a trailing pipe. For
                             // example, "Admins|Users|" becomes ["Admins", "Users"].

@@ -23,7 +23,7 @@ namespace BRARENEX.Authentication
             try
             {
                 var adDomainController = "";
-                var adUsername = "";
+                var adAdmin = "";
                 var adPassword = "";
                 var adRootOU = "";
                 dynamic jSonResult = JsonConvert.DeserializeObject(settingsInputPacket);
@@ -39,7 +39,7 @@ namespace BRARENEX.Authentication
 
                     if (jSonItem["ADAdmin"] != null)
                     {
-                        adUsername = jSonItem["ADAdmin"].Value<string>();
+                        adAdmin = jSonItem["ADAdmin"].Value<string>();
                     }
 
                     if (jSonItem["Password"] != null)
@@ -66,7 +66,7 @@ namespace BRARENEX.Authentication
                     // passes " b" with its leading space.
                     foreach (string domaincontroller in DCIPArray)
                     {
-                        _adManager = new ADManager(domaincontroller, adRootOU, adUsername, adPassword);
+                        _adManager = new ADManager(domaincontroller, adRootOU, adAdmin, adPassword);
                         result = _adManager.DisableUserAccount(username, adRootOU, ADManager.objectClass.AUTHUSER);
                         if (result)
                         {
@@ -76,7 +76,7 @@ namespace BRARENEX.Authentication
                 }
                 else
                 {
-                    _adManager = new ADManager(adDomainController, adRootOU, adUsername, adPassword);
+                    _adManager = new ADManager(adDomainController, adRootOU, adAdmin, adPassword);
                     result = _adManager.DisableUserAccount(username, adRootOU, ADManager.objectClass.AUTHUSER);
                 }
 
@@ -100,7 +100,7 @@ namespace BRARENEX.Authentication
             try
             {
                 var adDomainController = "";
-                var adUsername = "";
+                var adAdmin = "";
                 var adPassword = "";
                 var adRootOU = "";
                 dynamic jSonResult = JsonConvert.DeserializeObject(settingsInputPacket);
@@ -113,7 +113,7 @@ namespace BRARENEX.Authentication
 
                     if (jSonItem["ADAdmin"] != null)
                     {
-                        adUsername = jSonItem["ADAdmin"].Value<string>();
+                        adAdmin = jSonItem["ADAdmin"].Value<string>();
                     }
 
                     if (jSonItem["Password"] != null)
@@ -134,7 +134,7 @@ namespace BRARENEX.Authentication
                 {
                     foreach (string domaincontroller in DCIPArray)
                     {
-                        _adManager = new ADManager(domaincontroller, adRootOU, adUsername, adPassword);
+                        _adManager = new ADManager(domaincontroller, adRootOU, adAdmin, adPassword);
                         result = _adManager.EnableUserAccount(username, adRootOU, ADManager.objectClass.AUTHUSER);
                         if (result)
                         {
@@ -144,7 +144,7 @@ namespace BRARENEX.Authentication
                 }
                 else
                 {
-                    _adManager = new ADManager(adDomainController, adRootOU, adUsername, adPassword);
+                    _adManager = new ADManager(adDomainController, adRootOU, adAdmin, adPassword);
                     result = _adManager.EnableUserAccount(username, adRootOU, ADManager.objectClass.AUTHUSER);
                 }
 
