@@ -225,12 +225,10 @@ namespace BRARENEX.Authentication
 
                             if (bResult)
                             {
-                                bResult = true;
                                 errCode = "92900241";
                             }
                             else
                             {
-                                bResult = false;
                                 // After the multi-controller loop fails, this reports the error
                                 // from the last controller tried.
                                 errCode = _adManager.ErrorAD;
