@@ -16,7 +16,7 @@ namespace BRARENEX.Authentication
 
         public bool VarifySettings(string settingsInputPacket, out string errorCode)
         {
-            string _errorCode = string.Empty;
+            string errCode = string.Empty;
             bool isSucceeded = false;
             try
             {
@@ -25,15 +25,15 @@ namespace BRARENEX.Authentication
                 _adManager = new ADManager(Convert.ToString(obj.DomainController), Convert.ToString(obj.RootOU), Convert.ToString(obj.ADAdmin), Convert.ToString(obj.Password));
                 isSucceeded = _adManager.Connect();
                 // The manager's error code is returned even when Connect succeeds.
-                _errorCode = _adManager.ErrorAD;
+                errCode = _adManager.ErrorAD;
             }
             catch
             {
                 // Any parse or connection exception reports this fixed code and failure.
-                _errorCode = "92900210";
+                errCode = "92900210";
                 isSucceeded = false;
             }
-            errorCode = _errorCode;
+            errorCode = errCode;
             return isSucceeded;
         }
 
